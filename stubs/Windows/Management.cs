@@ -8,7 +8,7 @@ using Windows.Foundation;
 
 namespace Windows.Foundation
 {
-    public enum AsyncStatus { Started, Completed, Canceled, Error }
+    public enum AsyncStatus { Completed, Error }
 
     public interface IAsyncOperationWithProgress<TResult, TProgress>
     {

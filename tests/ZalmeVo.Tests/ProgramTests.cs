@@ -18,7 +18,8 @@ namespace ZalmeVo.Tests
             var start = new ProcessStartInfo("mono", string.Join(" ", args.Prepend(Path.Combine(bin, "ZalmeVo.exe")).Select(a => "\"" + a.Replace("\"", "\\\"") + "\"")))
             {
                 UseShellExecute = false,
-                RedirectStandardOutput = true, RedirectStandardError = true,
+                RedirectStandardOutput = true,
+                RedirectStandardError = true,
             };
             var variables = start.EnvironmentVariables;
             variables["XDG_CONFIG_HOME"] = config;
@@ -27,9 +28,8 @@ namespace ZalmeVo.Tests
             variables["SHARED_FILES"] = sharedFiles;
             using (var process = Process.Start(start))
             {
-                var output = process.StandardOutput.ReadToEnd();
-                process.WaitForExit();
-                return (process.ExitCode, output + process.StandardError.ReadToEnd());
+                Assert.True(process.WaitForExit(5000));
+                return (process.ExitCode, process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd());
             }
         }
 
