@@ -54,7 +54,7 @@ namespace Windows.ApplicationModel.DataTransfer
 
         public bool Contains(string format) => format == StandardDataFormats.StorageItems && Items.Count > 0;
 
-        public Task<IReadOnlyList<StorageFile>> GetStorageItemsAsync() => Task.FromResult(Items);
+        public Task<IReadOnlyList<StorageFile>> GetStorageItemsAsync() => Task.Delay(10).ContinueWith(_ => Items);
     }
 }
 

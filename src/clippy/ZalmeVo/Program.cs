@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using static System.Console;
 
 using Windows.ApplicationModel;
@@ -38,7 +39,7 @@ namespace ZalmeVo
                     var activationArgs = AppInstance.GetActivatedEventArgs();
                     if (activationArgs?.Kind == ActivationKind.ShareTarget)
                     {
-                        HandleShareAsync(activationArgs as ShareTargetActivatedEventArgs);
+                        HandleShareAsync(activationArgs as ShareTargetActivatedEventArgs).GetAwaiter().GetResult();
                     }
                 }
 
@@ -81,8 +82,7 @@ namespace ZalmeVo
             return error != 15700;
         }
 
-        // ReSharper disable once AsyncVoidMethod
-        private static async void HandleShareAsync(ShareTargetActivatedEventArgs args)
+        private static async Task HandleShareAsync(ShareTargetActivatedEventArgs args)
         {
             ShareOperation shareOperation = args.ShareOperation;
 
