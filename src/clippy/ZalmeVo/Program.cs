@@ -240,7 +240,7 @@ namespace ZalmeVo
         {
             var completedEvent = new ManualResetEvent(false);
 
-            deploymentOperation.Completed = (progress, status) =>
+            deploymentOperation.Completed = (operation, status) =>
             { 
                 completedEvent.Set(); 
             };
